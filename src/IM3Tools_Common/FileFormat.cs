@@ -1,0 +1,7 @@
+namespace IM3Tools_Common
+{
+    public enum FileFormat
+    {
+        IFR
+    }
+}
