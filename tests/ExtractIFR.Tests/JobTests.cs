@@ -44,7 +44,7 @@ namespace ExtractIFR.Tests
             }
             using (Process p = Process.Start(psi))
             {
-                var err = p.StandardError.ReadToEndAsync();
+                System.Threading.Tasks.Task<string> err = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd() + err.Result;
                 p.WaitForExit();
                 Assert.DoesNotContain("   at ", output);
