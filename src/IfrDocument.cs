@@ -17,7 +17,7 @@ namespace ExtractIFR
 
         Regex m_rgXmlNumeric = new Regex(@"^[0-9\ \.\,\+\-]+$", RegexOptions.Compiled);
 
-        char[] m_seps = new char[] { ' ', ',' };
+        Regex m_seps = new Regex(@" *, *| +", RegexOptions.Compiled);
 
         IfrDocument()
         {
@@ -102,7 +102,7 @@ namespace ExtractIFR
                 {
                     sb.Append(',');
                 }
-                sb.AppendFormat("{0}", v);
+                sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "{0}", v);
             }
             return sb.ToString();
         }
@@ -116,7 +116,7 @@ namespace ExtractIFR
                 {
                     sb.Append(',');
                 }
-                sb.AppendFormat("{0}", v);
+                sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "{0}", v);
             }
             return sb.ToString();
         }
@@ -173,7 +173,7 @@ namespace ExtractIFR
 
         void emitDouble(BinaryWriter _bw, string _s)
         {
-            foreach (string s in _s.Split(this.m_seps, StringSplitOptions.None))
+            foreach (string s in this.m_seps.Split(_s.Trim()))
             {
                 if (string.IsNullOrWhiteSpace(s))
                 {
@@ -181,14 +181,14 @@ namespace ExtractIFR
                 }
                 else
                 {
-                    _bw.Write(double.Parse(s.Trim()));
+                    _bw.Write(double.Parse(s.Trim(), System.Globalization.CultureInfo.InvariantCulture));
                 }
             }
         }
 
         void emitInt32( BinaryWriter _bw, string _s )
         {
-            foreach( string s in _s.Split( m_seps, StringSplitOptions.None ))
+            foreach( string s in m_seps.Split( _s.Trim() ))
             {
                 if (string.IsNullOrWhiteSpace(s))
                 {
@@ -196,7 +196,7 @@ namespace ExtractIFR
                 }
                 else
                 {
-                    _bw.Write(int.Parse(s.Trim()));
+                    _bw.Write(int.Parse(s.Trim(), System.Globalization.CultureInfo.InvariantCulture));
                 }
             }
         }

@@ -30,13 +30,14 @@ namespace ExtractIFR.Tests
                 + "<ScaleFactors-i>" + Convert.ToBase64String(BitConverter.GetBytes(0.25)) + "</ScaleFactors-i>"
                 + "<Signal-i>" + (_signal ?? b64(new float[] { 3, 4 })) + "</Signal-i></Band>"
                 + "<Band id=\"8\"><Width>480</Width></Band>"
-                + "<Data><Int>1,,3</Int><Dec>2</Dec><Dec>2.5</Dec><Name>abc</Name></Data></IFR>");
+                + "<Data><Int> 1,, 3 </Int><Dec>2, 3</Dec><Dec>2.5</Dec><Name>abc</Name></Data></IFR>");
             return path;
         }
 
         (int, string) run(params string[] _args)
         {
             ProcessStartInfo psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = m_dir };
+            psi.Environment["LC_ALL"] = "de_DE.UTF-8";
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ExtractIFR.dll"));
             foreach (string arg in _args)
             {
@@ -86,7 +87,7 @@ namespace ExtractIFR.Tests
                 "//Data/Int | //Data/Dec | //Name | //Band/@id | //Signal-i | //Exposure-i/text()");
             string outFile = Path.Combine(m_dir, "field.Data.Int.Dec.Name.Band.Signal-i.Exposure-i.dat");
             Assert.Equal(0, rc);
-            Assert.Contains("56 bytes written to " + outFile, output);
+            Assert.Contains("64 bytes written to " + outFile, output);
             MemoryStream ms = new MemoryStream();
             using (BinaryWriter bw = new BinaryWriter(ms))
             {
@@ -95,7 +96,7 @@ namespace ExtractIFR.Tests
                 bw.Write(3f); bw.Write(4f);
                 bw.Write(8);
                 bw.Write(1); bw.Write(0); bw.Write(3);
-                bw.Write(2.0); bw.Write(2.5);
+                bw.Write(2.0); bw.Write(3.0); bw.Write(2.5);
                 bw.Write(new byte[] { (byte)'a', (byte)'b', (byte)'c', 0 });
             }
             Assert.Equal(ms.ToArray(), File.ReadAllBytes(outFile));
