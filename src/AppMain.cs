@@ -11,28 +11,27 @@ namespace ExtractIFR
 	{
 		private static Regex m_rgXpathElementName = new Regex(@"\/{1,2}([-_\w]+)", RegexOptions.Compiled);
 
-		private string buildOutputFilenameTail(string ext)
+		private string buildOutputFilenameTail(string _ext)
 		{
 			if (string.IsNullOrWhiteSpace(AppMain.XPathExpression))
 			{
-				return ext;
+				return _ext;
 			}
-			string text = AppMain.XPathExpression;
-			if (text.EndsWith("/text()"))
+			string xpath = AppMain.XPathExpression;
+			if (xpath.EndsWith("/text()"))
 			{
-				text = text.Substring(0, text.Length - 7);
+				xpath = xpath.Substring(0, xpath.Length - 7);
 			}
-			MatchCollection matchCollection = m_rgXpathElementName.Matches(text);
-			string text2 = string.Empty;
-			foreach (Match item in matchCollection)
+			string tail = string.Empty;
+			foreach (Match m in m_rgXpathElementName.Matches(xpath))
 			{
-				string text3 = "." + item.Groups[1]?.ToString();
-				if (!text2.Contains(text3))
+				string elementName = "." + m.Groups[1].Value;
+				if (!tail.Contains(elementName))
 				{
-					text2 += text3;
+					tail += elementName;
 				}
 			}
-			return text2 + ext;
+			return tail + _ext;
 		}
 
 		private void buildFileSpecs()
@@ -58,9 +57,9 @@ namespace ExtractIFR
 			{
 				throw new ApplicationException("Output directory does not exist: " + AppMain.OutDir);
 			}
-			string ext = ((!AppMain.FragFileFormat.Equals(AppMain.XPathDataFormat.XML)) ? ".dat" : ".xml");
-			string path = buildOutputFilenameTail(ext);
-			AppMain.OutFileSpec = Path.Combine(AppMain.OutDir, Path.GetFileNameWithoutExtension(AppMain.InFileSpec) + path);
+			string ext = AppMain.FragFileFormat.Equals(AppMain.XPathDataFormat.XML) ? ".xml" : ".dat";
+			string tail = buildOutputFilenameTail(ext);
+			AppMain.OutFileSpec = Path.Combine(AppMain.OutDir, Path.GetFileNameWithoutExtension(AppMain.InFileSpec) + tail);
 			AppMain.OutFileSpec = stripDoubledDirectorySeparator(AppMain.OutFileSpec);
 			if (AppMain.OutFileSpec.Equals(AppMain.InFileSpec, StringComparison.InvariantCultureIgnoreCase))
 			{
