@@ -10,7 +10,7 @@ namespace ExtractIFR
 		}
 
 		public AppSetup(AppMain _appMain)
-			: base((AppMain)_appMain)
+			: base(_appMain)
 		{
 		}
 
@@ -33,56 +33,55 @@ namespace ExtractIFR
 				AppMain.FragFileFormat = AppMain.XPathDataFormat.DAT;
 				break;
 			}
-			int i = 2;
-			string text = null;
-			for (; i < _args.Length; i++)
+			string paramName = null;
+			for (int i = 2; i < _args.Length; i++)
 			{
-				string text2 = _args[i];
-				if (text != null)
+				string arg = _args[i];
+				if (paramName != null)
 				{
-					switch (text)
+					switch (paramName)
 					{
 					case "o":
-						AppMain.OutDir = text2;
+						AppMain.OutDir = arg;
 						break;
 					case "t":
-						if (!int.TryParse(text2, out AppMain.MaxXmlBinaryDataLength) || AppMain.MaxXmlBinaryDataLength < 0 || AppMain.MaxXmlBinaryDataLength > 2146435071)
+						if (!int.TryParse(arg, out AppMain.MaxXmlBinaryDataLength) || AppMain.MaxXmlBinaryDataLength < 0 || AppMain.MaxXmlBinaryDataLength > 2146435071)
 						{
-							abortApp(string.Format("Invalid value {0} for /t", text2), 3);
+							abortApp(string.Format("Invalid value {0} for /t", arg), 3);
 						}
 						break;
 					case "x":
-						AppMain.XPathExpression = text2;
+						AppMain.XPathExpression = arg;
 						break;
 					default:
-						abortApp("Invalid parameter: " + text2, 3);
+						abortApp("Invalid parameter: " + arg, 3);
 						break;
 					}
-					text = null;
+					paramName = null;
 				}
-				else if (text2[0] == '/' || text2[0] == '-')
+				else if (arg[0] == '/' || arg[0] == '-')
 				{
-					if (text2.Length < 2)
+					if (arg.Length < 2)
 					{
-						abortApp("Invalid parameter: " + text2, 3);
+						abortApp("Invalid parameter: " + arg, 3);
 					}
-					else if (text2[1].Equals('?'))
+					else if (arg[1].Equals('?'))
 					{
 						abortApp(null, 0);
 					}
 					else
 					{
-						text = text2.Substring(1);
+						paramName = arg.Substring(1);
 					}
 				}
 				else
 				{
-					abortApp("Invalid parameter: " + text2, 3);
+					abortApp("Invalid parameter: " + arg, 3);
 				}
 			}
-			if (text != null)
+			if (paramName != null)
 			{
-				abortApp(string.Format("Missing value for parameter: -{0}", text), 3);
+				abortApp(string.Format("Missing value for parameter: -{0}", paramName), 3);
 			}
 			if (string.IsNullOrWhiteSpace(AppMain.XPathExpression))
 			{
