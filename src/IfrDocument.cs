@@ -319,14 +319,14 @@ namespace ExtractIFR
             XmlNodeList xnl = m_xd.DocumentElement.SelectNodes(AppMain.XPathExpression);
             if ( xnl != null )
             {
-                bool bIsAttribute = xnl.Count > 0;
-                for (int i = 0; bIsAttribute && (i < xnl.Count); bIsAttribute = xnl[i] is XmlText, ++i)
+                bool bAllText = xnl.Count > 0;
+                for (int i = 0; bAllText && (i < xnl.Count); bAllText = xnl[i] is XmlText, ++i)
                 { };
-                if ( bIsAttribute )
+                if ( bAllText )
 				{
-                    foreach( XmlText xat in xnl )
+                    foreach( XmlText xt in xnl )
 					{
-                        IM3Common.CDPrint(xat.InnerText);
+                        IM3Common.CDPrint(xt.InnerText);
 					}
 				}
                 else
